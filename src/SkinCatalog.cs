@@ -146,9 +146,9 @@ namespace SkinCollection
             if (skin.Index == 0) return 0; // the owned default skin
             switch (skin.Rarity)
             {
-                case Rarity.User: return 1;
-                case Rarity.Special: return 2;
-                case Rarity.Cursed: return 3;
+                case Rarity.Common: return 1;
+                case Rarity.Rare: return 2;
+                case Rarity.Legendary: return 3;
                 default: return 4;
             }
         }
