@@ -14,6 +14,8 @@
 //   inventory ID [SKIN [COOKNESS]]  a hotbar slot holding the item in that skin; without any, one empty slot
 //   fish NAME WORTH BAIT [caught] [drip]  a Journal creature; '_' in NAME and BAIT stands for a space
 //   text CODE KEY TEXT...           a string table entry in language CODE (adds or overrides)
+//   tutorial KEY SECONDS            a vanilla tutorial box (Fishing, Journal, Inventory) on screen from the start
+//                                   until the player has done its task, SECONDS later
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -84,6 +86,7 @@ public static class World
         public readonly List<(byte Id, int Skin, float Cookness)> Inventory = new List<(byte, int, float)>();
         public readonly List<Creature> Fish = new List<Creature>();
         public readonly List<(string Code, string Key, string Text)> Texts = new List<(string, string, string)>();
+        public readonly List<(string Key, float Seconds)> Tutorials = new List<(string, float)>();
     }
 
     /// <summary>Builds the scene from the world file; dataFolder is where the game keeps its files (bindings).</summary>
@@ -100,6 +103,11 @@ public static class World
         {
             Build(spec);
             GameMenus.Create(dataFolder);
+            foreach (var tutorial in spec.Tutorials)
+            {
+                GameMenus.ShowTutorial(tutorial.Key);
+                PlayerTutorial.Instance.StartCoroutine(FinishTutorial(tutorial.Key, tutorial.Seconds));
+            }
         }
         finally
         {
@@ -237,6 +245,9 @@ public static class World
                     case "text":
                         spec.Texts.Add((w[1], w[2], Rest(w, 3)));
                         break;
+                    case "tutorial":
+                        spec.Tutorials.Add((w[1], float.Parse(w[2], CultureInfo.InvariantCulture)));
+                        break;
                     default:
                         throw new FormatException("unknown statement '" + w[0] + "'");
                 }
@@ -247,6 +258,12 @@ public static class World
             }
         }
         return spec;
+    }
+
+    private static System.Collections.IEnumerator FinishTutorial(string key, float seconds)
+    {
+        yield return new WaitForSeconds(seconds);
+        GameMenus.FinishTutorial(key);
     }
 
     private static string Rest(string[] words, int from)

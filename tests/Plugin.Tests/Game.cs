@@ -11,7 +11,7 @@ namespace SkinCollection.Tests
     /// </summary>
     public sealed class Game
     {
-        private static readonly string Bin = Path.GetDirectoryName(typeof(Game).Assembly.Location);
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "skin-tests", Guid.NewGuid().ToString("N"));
 
         public Game(string world = null)
@@ -45,12 +45,19 @@ namespace SkinCollection.Tests
             }
         }
 
-        /// <summary>The lines that the last `show` of a run printed.</summary>
-        public static string[] LastShow(string output)
+        /// <summary>What each `show` of a run printed, in order.</summary>
+        public static string[] Shows(string output)
         {
-            string[] lines = output.Split('\n');
-            int start = Array.FindLastIndex(lines, l => l.StartsWith("> show")) + 1;
-            return lines.Skip(start).TakeWhile(l => !l.StartsWith("> ")).ToArray();
+            string[] lines = output.Replace("\r", "").Split('\n');
+            return Enumerable.Range(0, lines.Length).Where(i => lines[i] == "> show")
+                .Select(i => string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> ")))).ToArray();
+        }
+
+        /// <summary>Writes the plugin's settings file before a run, as a player editing it would.</summary>
+        public void Configure(string settings)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            File.WriteAllText(ConfigFile, settings);
         }
     }
 }
