@@ -97,15 +97,17 @@ namespace SkinCollection.Tests
         }
 
         [Fact]
-        public void HoldOpensTheGalleryAndATapTogglesOnlyTheJournal()
+        public void HoldOpensOrClosesTheGalleryAndATapTogglesOnlyTheJournal()
         {
             string[] shows = Game.Shows(new Game().Run("scheme Controller", "press <Gamepad>/select 0.8", "wait 0.5", "show",
-                "press <Gamepad>/select 0.8", "wait 1", "press <Gamepad>/select 0.1", "wait 1", "show"));
+                "press <Gamepad>/select 0.8", "wait 1", "show", "press <Gamepad>/select 0.1", "wait 1", "show"));
 
             Assert.Contains("SkinCollectionCanvas", shows[0]);
             Assert.DoesNotContain("ThinkingCanvas", shows[0]);
-            Assert.Contains("[ThinkingCanvas]", shows[1]);
+            Assert.Contains("[MainCanvas]", shows[1]);
             Assert.DoesNotContain("SkinCollectionCanvas", shows[1]);
+            Assert.Contains("[ThinkingCanvas]", shows[2]);
+            Assert.DoesNotContain("SkinCollectionCanvas", shows[2]);
         }
 
         [Fact]
