@@ -124,16 +124,6 @@ public static class LeanTween
             }
         }
     }
-
-    internal static void Reset()
-    {
-        Tweens.Clear();
-        if (_runner != null)
-        {
-            UnityEngine.Object.Destroy(_runner);
-        }
-        _runner = null;
-    }
 }
 
 public class LTDescr

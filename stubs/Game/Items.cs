@@ -106,11 +106,6 @@ public class Player : MonoBehaviour
     public static Player LocalPlayer { get; set; }
 
     public PlayerInventory Inventory;
-    public int Jumps;
-    public int Interactions;
-    public bool InventoryOpen;
-
-    private static bool CanAct => !PauseManager.IsPaused && !PlayerThinking.IsThinking && !ChatManager.IsTyping;
 
     private void Awake()
     {
@@ -122,30 +117,6 @@ public class Player : MonoBehaviour
         if (LocalPlayer == this)
         {
             LocalPlayer = null;
-        }
-    }
-
-    public void Jump()
-    {
-        if (CanAct)
-        {
-            Jumps++;
-        }
-    }
-
-    public void Interact()
-    {
-        if (CanAct)
-        {
-            Interactions++;
-        }
-    }
-
-    public void ToggleInventory()
-    {
-        if (CanAct)
-        {
-            InventoryOpen = !InventoryOpen;
         }
     }
 }
@@ -262,33 +233,6 @@ public static class SaveManager
     public static void LoadLocalSave(LocalSaveObject save)
     {
         _curLocalSave = save;
-    }
-
-    /// <summary>What the slot machine does: records the skin as unlocked in the loaded save.</summary>
-    public static void UnlockItemSkin(byte itemId, byte skin)
-    {
-        if (_curLocalSave == null)
-        {
-            return;
-        }
-        ItemSkinsUnlocked entry = _curLocalSave.UnlockedItemSkins.FirstOrDefault(s => s.ID == itemId);
-        if (entry == null)
-        {
-            entry = new ItemSkinsUnlocked { ID = itemId };
-            _curLocalSave.UnlockedItemSkins.Add(entry);
-        }
-        if (!entry.SkinsUnlocked.Contains(skin))
-        {
-            entry.SkinsUnlocked.Add(skin);
-        }
-    }
-
-    public static void UnlockBoatSkin(byte skin)
-    {
-        if (_curLocalSave != null && !_curLocalSave.UnlockedBoatSkins.Contains(skin))
-        {
-            _curLocalSave.UnlockedBoatSkins.Add(skin);
-        }
     }
 }
 

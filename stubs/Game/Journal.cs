@@ -49,12 +49,6 @@ public static class PlayerThinking
         OnThinking?.Invoke();
         PlayerUI.OnToggleThinking();
     }
-
-    internal static void Reset()
-    {
-        IsThinking = false;
-        OnThinking = null;
-    }
 }
 
 public partial class PlayerUI : MonoBehaviour

@@ -17,9 +17,6 @@ public class PlayerTutorial : MonoBehaviour
     private TutorialBox _box;
     private RectTransform _tutorialHolder;
 
-    /// <summary>The keys of the tutorials on screen.</summary>
-    public IEnumerable<string> Showing => _tutorialToBox.Keys.ToList();
-
     internal void Init(TutorialBox prefab, RectTransform holder)
     {
         _box = prefab;

@@ -67,11 +67,7 @@ public static class World
         }
     };
 
-    /// <summary>Everything Load made, destroyed again by Reset.</summary>
-    private static readonly List<Object> Made = new List<Object>();
     private static readonly Dictionary<string, Locale> Locales = new Dictionary<string, Locale>();
-
-    public static bool Loaded { get; private set; }
 
     private sealed class Spec
     {
@@ -92,70 +88,14 @@ public static class World
     /// <summary>Builds the scene from the world file; dataFolder is where the game keeps its files (bindings).</summary>
     public static void Load(string worldFile, string dataFolder)
     {
-        if (Loaded)
-        {
-            Reset();
-        }
         Spec spec = Parse(File.ReadAllLines(worldFile));
-        var before = new HashSet<Object>(Resources.FindObjectsOfTypeAll<Object>());
-        Loaded = true;
-        try
+        Build(spec);
+        GameMenus.Create(dataFolder);
+        foreach (var tutorial in spec.Tutorials)
         {
-            Build(spec);
-            GameMenus.Create(dataFolder);
-            foreach (var tutorial in spec.Tutorials)
-            {
-                GameMenus.ShowTutorial(tutorial.Key);
-                PlayerTutorial.Instance.StartCoroutine(FinishTutorial(tutorial.Key, tutorial.Seconds));
-            }
+            GameMenus.ShowTutorial(tutorial.Key);
+            PlayerTutorial.Instance.StartCoroutine(FinishTutorial(tutorial.Key, tutorial.Seconds));
         }
-        finally
-        {
-            Made.AddRange(Resources.FindObjectsOfTypeAll<Object>().Where(o => !before.Contains(o)));
-        }
-    }
-
-    /// <summary>Destroys everything Load made and clears the game's statics, so a fresh world can be loaded.</summary>
-    public static void Reset()
-    {
-        if (GameInfo.Input != null && GameInfo.Input.actions != null)
-        {
-            GameInfo.Input.actions.Disable();
-        }
-        foreach (GameObject root in Made.OfType<GameObject>().Where(g => g != null && g.transform.parent == null).ToList())
-        {
-            Object.Destroy(root);
-        }
-        foreach (Object made in Made)
-        {
-            Object.Destroy(made);
-        }
-        Made.Clear();
-        Locales.Clear();
-        LeanTween.Reset();
-        PauseManager.IsPaused = false;
-        MainMenuManager.IsInMenu = false;
-        ChatManager.IsTyping = false;
-        EndGameUI.IsShowingEndGame = false;
-        EndGameEffects.IsShowingEndGame = false;
-        LoadingManager.IsLoadingIn = false;
-        IslandManager.IsLoading = false;
-        SelfDrivingBoat.IsDriving = false;
-        PlayerUI.UIDisabled = false;
-        PlayerCamera.MouseShown = false;
-        PlayerThinking.Reset();
-        ShaderManager.SetThinkingAlpha(0f);
-        GameInfo.Input = null;
-        GameInfo.Items = new List<Item>();
-        GameInfo.ItemWithSkinsforCommands = new Item[0];
-        GameInfo.Creatures = new List<Creature>();
-        GameInfo.JournalTexture = null;
-        BoatManager.Boat = null;
-        Player.LocalPlayer = null;
-        SaveManager.LoadLocalSave(null);
-        LocalizationSettings.StringTables.Clear();
-        EventSystem.current = null;
-        Loaded = false;
     }
 
     /// <summary>The mouse wheel: pages the Journal while it is open.</summary>
@@ -178,7 +118,6 @@ public static class World
         if (!Locales.TryGetValue(code, out Locale locale))
         {
             Locales[code] = locale = Locale.CreateLocale(code);
-            Made.Add(locale);
         }
         return locale;
     }
@@ -462,9 +401,9 @@ public static class World
         asset.AddActionMap(map);
         AddAction(map, "PlayerTab", "<Keyboard>/tab", "<Gamepad>/select", PlayerThinking.ThinkingInput);
         AddAction(map, "Pause", "<Keyboard>/escape", "<Gamepad>/start", PauseManager.Toggle);
-        AddAction(map, "Jump", "<Keyboard>/space", "<Gamepad>/buttonSouth", () => Player.LocalPlayer?.Jump());
-        AddAction(map, "Interact", "<Keyboard>/e", "<Gamepad>/buttonWest", () => Player.LocalPlayer?.Interact());
-        AddAction(map, "Inventory", "<Keyboard>/i", "<Gamepad>/buttonNorth", () => Player.LocalPlayer?.ToggleInventory());
+        AddAction(map, "Jump", "<Keyboard>/space", "<Gamepad>/buttonSouth");
+        AddAction(map, "Interact", "<Keyboard>/e", "<Gamepad>/buttonWest");
+        AddAction(map, "Inventory", "<Keyboard>/i", "<Gamepad>/buttonNorth");
 
         GameObject root = Root("GameInput", false);
         PlayerInput input = root.AddComponent<PlayerInput>();
@@ -475,12 +414,16 @@ public static class World
         return root;
     }
 
-    private static void AddAction(InputActionMap map, string name, string keyboard, string controller, Action perform)
+    /// <summary>Only the Journal and Pause actions matter here; the others just have their rows in the Controls menu.</summary>
+    private static void AddAction(InputActionMap map, string name, string keyboard, string controller, Action perform = null)
     {
         InputAction action = map.AddAction(name, InputActionType.Button);
         map.AddBinding(new InputBinding { id = BindingId(name, "Keyboard"), path = keyboard, groups = "Keyboard", action = name });
         map.AddBinding(new InputBinding { id = BindingId(name, "Controller"), path = controller, groups = "Controller", action = name });
-        action.performed += _ => perform();
+        if (perform != null)
+        {
+            action.performed += _ => perform();
+        }
     }
 
     /// <summary>The same id in every run, so the game's saved binding overrides keep matching.</summary>

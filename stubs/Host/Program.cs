@@ -10,8 +10,6 @@ using BepInEx;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 
 public static class Program
@@ -71,7 +69,7 @@ public static class Program
                 Click(arg);
                 break;
             case "language":
-                LocalizationSettings.SelectedLocale = Locale.CreateLocale(arg);
+                World.SetLanguage(arg);
                 break;
             case "show":
                 Console.Write(Show());

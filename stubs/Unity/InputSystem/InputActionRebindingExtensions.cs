@@ -39,17 +39,6 @@ namespace UnityEngine.InputSystem
             action.ApplyBindingOverride(bindingIndex, new InputBinding { overridePath = path });
         }
 
-        public static void RemoveBindingOverride(this InputAction action, int bindingIndex)
-        {
-            action.ApplyBindingOverride(bindingIndex, new InputBinding());
-        }
-
-        public static void RemoveAllBindingOverrides(this InputActionAsset asset)
-        {
-            ClearOverrides(asset);
-            InputSystem.RaiseChange(asset, InputActionChange.BoundControlsChanged);
-        }
-
         /// <summary>{"bindings":[{"action","id","interactions","path","processors"}, ...]} for every binding with an override.</summary>
         public static string SaveBindingOverridesAsJson(this InputActionAsset asset)
         {

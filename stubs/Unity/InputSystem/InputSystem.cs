@@ -40,7 +40,6 @@ namespace UnityEngine.InputSystem
             if (enabled) Enabled.Add(action);
         }
 
-        public static bool IsPressed(string controlPath) => controlPath != null && Pressed.Contains(controlPath);
 
         public static void Press(string controlPath)
         {
