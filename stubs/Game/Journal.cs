@@ -346,10 +346,9 @@ public class JournalSlot : MonoBehaviour
     private TextMeshProUGUI _baitText;
     private RawImage _image;
     private DripText _dripText;
-    private CanvasGroup _group;
 
     internal void Init(MeshFilter filter, TextMeshProUGUI name, TextMeshProUGUI worth, TextMeshProUGUI bait,
-        RawImage image, DripText drip, CanvasGroup group)
+        RawImage image, DripText drip)
     {
         _filter = filter;
         _nameText = name;
@@ -357,7 +356,6 @@ public class JournalSlot : MonoBehaviour
         _baitText = bait;
         _image = image;
         _dripText = drip;
-        _group = group;
     }
 
     /// <summary>Shows the creature; one not caught yet is a black silhouette without name or details. Null blanks the slot.</summary>
@@ -381,14 +379,15 @@ public class JournalSlot : MonoBehaviour
         _image.color = creature.Caught ? Color.white : Color.black;
     }
 
+    /// <summary>The slot pops in: it is drawn at full size again.</summary>
     public void ShowSlot()
     {
-        _group.alpha = 1f;
+        transform.localScale = Vector3.one;
     }
 
     internal void HideSlot()
     {
-        _group.alpha = 0f;
+        transform.localScale = Vector3.zero;
     }
 }
 

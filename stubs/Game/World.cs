@@ -511,8 +511,6 @@ public static class World
         {
             GameObject slotObject = Node("Slot" + i, slotsHolder);
             ((RectTransform)slotObject.transform).sizeDelta = new Vector2(200f, 260f);
-            CanvasGroup group = slotObject.AddComponent<CanvasGroup>();
-            group.alpha = 0f;
             RawImage image = Node("Image", slotObject.transform).AddComponent<RawImage>();
             image.texture = GameInfo.JournalTexture;
             TextMeshProUGUI name = Text("NameText", slotObject.transform, 190f, 24f, new Vector2(0f, -90f));
@@ -523,7 +521,7 @@ public static class World
             DripText drip = dripLabel.gameObject.AddComponent<DripText>();
             dripLabel.gameObject.SetActive(false);
             JournalSlot slot = slotObject.AddComponent<JournalSlot>();
-            slot.Init(filters[i], name, worth, bait, image, drip, group);
+            slot.Init(filters[i], name, worth, bait, image, drip);
             slots.Add(slot);
         }
 
