@@ -1,4 +1,4 @@
-// Stands in for the game's scene: World builds it from a plain-text world file, and tears it down again.
+// Stands in for the game's scene: World builds it from a plain-text world file.
 //
 // The world file has one statement per line; blank lines and lines starting with '#' are skipped.
 // Where the last argument is NAME... or TEXT..., it runs to the end of the line and may hold spaces.
