@@ -151,6 +151,8 @@ namespace SkinCollection
             if (IsOpen)
             {
                 UpdateCloseText();
+                _groups = SkinCatalog.Build();
+                BuildPages();
                 ShowPage();           // rebuilds the group names, pages and the toggle
             }
         }

@@ -126,7 +126,6 @@ public class ThinkingUI : MonoBehaviour
     private TextMeshProUGUI _progressText;
     private TextMeshProUGUI _dripProgressText;
     private TextMeshProUGUI _dripChanceText;
-    private TextMeshProUGUI _pageText;
     private LocalizeStringEvent _closeEvent;
     private float _slotAnimDelay = 0.1f;
     private AnimationCurve _cloudyCurveX;
@@ -146,7 +145,7 @@ public class ThinkingUI : MonoBehaviour
     private int PageCount => Mathf.Max(1, Mathf.CeilToInt((float)GameInfo.Creatures.Count / Mathf.Max(1, _slots.Count)));
 
     internal void Init(CanvasGroup canvas, CanvasGroup holder, TextMeshProUGUI progress, TextMeshProUGUI dripProgress,
-        TextMeshProUGUI dripChance, TextMeshProUGUI page, LocalizeStringEvent closeEvent, List<Transform> clouds,
+        TextMeshProUGUI dripChance, LocalizeStringEvent closeEvent, List<Transform> clouds,
         AnimationCurve curveX, AnimationCurve curveY, List<JournalSlot> slots, Camera journalCamera)
     {
         _thinkingCanvas = canvas;
@@ -154,7 +153,6 @@ public class ThinkingUI : MonoBehaviour
         _progressText = progress;
         _dripProgressText = dripProgress;
         _dripChanceText = dripChance;
-        _pageText = page;
         _closeEvent = closeEvent;
         _cloudlyTransforms = clouds;
         _cloudyCurveX = curveX;
@@ -278,10 +276,9 @@ public class ThinkingUI : MonoBehaviour
         int caught = GameInfo.Creatures.FindAll(c => c.Caught).Count;
         int drips = GameInfo.Creatures.FindAll(c => c.Caught && c.Drip).Count;
         int total = GameInfo.Creatures.Count;
-        _progressText.text = JournalText.Get("Journal.Progress", caught, total);
+        _progressText.text = JournalText.Get("Journal.Progress", caught, total, _page + 1, PageCount);
         _dripProgressText.text = JournalText.Get("Journal.DripProgress", drips, total);
         _dripChanceText.text = JournalText.Get("Journal.DripChance", GameInfo.DripChance);
-        _pageText.text = JournalText.Get("Journal.Page", _page + 1, PageCount);
         RefreshCloseText();
     }
 

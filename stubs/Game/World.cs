@@ -42,10 +42,9 @@ public static class World
             ["Game.Boat"] = "Boat",
             ["Game.Close"] = "Close {0}",
             ["Journal.Title"] = "Journal",
-            ["Journal.Progress"] = "Caught {0} / {1}",
+            ["Journal.Progress"] = "Caught {0} / {1}, page {2} / {3}",
             ["Journal.DripProgress"] = "Drips {0} / {1}",
             ["Journal.DripChance"] = "Drip chance {0}%",
-            ["Journal.Page"] = "Page {0} / {1}",
             ["Journal.Unknown"] = "???",
             ["Journal.Worth"] = "${0}",
             ["Journal.Bait"] = "Bait: {0}",
@@ -56,10 +55,9 @@ public static class World
             ["Game.Boat"] = "Boot",
             ["Game.Close"] = "{0} Schließen",
             ["Journal.Title"] = "Tagebuch",
-            ["Journal.Progress"] = "Gefangen {0} / {1}",
+            ["Journal.Progress"] = "Gefangen {0} / {1}, Seite {2} / {3}",
             ["Journal.DripProgress"] = "Drips {0} / {1}",
             ["Journal.DripChance"] = "Drip-Chance {0}%",
-            ["Journal.Page"] = "Seite {0} / {1}",
             ["Journal.Unknown"] = "???",
             ["Journal.Worth"] = "{0} $",
             ["Journal.Bait"] = "Köder: {0}",
@@ -491,7 +489,6 @@ public static class World
         TextMeshProUGUI progress = Text("ProgressText", h, 500f, 28f, new Vector2(-300f, 260f));
         TextMeshProUGUI dripProgress = Text("DripProgressText", h, 400f, 24f, new Vector2(300f, 260f));
         TextMeshProUGUI dripChance = Text("DripChanceText", h, 300f, 24f, new Vector2(300f, 225f));
-        TextMeshProUGUI page = Text("PageText", h, 200f, 24f, new Vector2(0f, -300f));
         LocalizeStringEvent close = Localize(Text("CloseText", h, 300f, 24f, new Vector2(0f, -340f)), "Game.Close");
         close.enabled = false;
         for (int direction = -1; direction <= 1; direction += 2)
@@ -528,7 +525,7 @@ public static class World
         var curveX = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.25f, 8f), new Keyframe(0.5f, 0f), new Keyframe(0.75f, -8f), new Keyframe(1f, 0f));
         var curveY = new AnimationCurve(new Keyframe(0f, 4f), new Keyframe(0.5f, -4f), new Keyframe(1f, 4f));
         ThinkingUI thinking = Node("ThinkingUI", root.transform).AddComponent<ThinkingUI>();
-        thinking.Init(canvas, holder, progress, dripProgress, dripChance, page, close, cloudParts, curveX, curveY, slots, camera);
+        thinking.Init(canvas, holder, progress, dripProgress, dripChance, close, cloudParts, curveX, curveY, slots, camera);
         playerUI.Init(thinking, main, fx, boss);
         return root;
     }

@@ -107,8 +107,10 @@ namespace SkinCollection.Tests
             Assert.Contains("Seite 1 / 5", shows[0]);
             Assert.Contains("Gesamt: 9 / 17", shows[0]);
             Assert.Contains("Inseln 2, 3, 4, 5", shows[0]);
+            Assert.Contains("Boot: 2 / 4", shows[0]);
             Assert.Contains("Unerhältliche zeigen U", shows[0]);
             Assert.Contains("text ThinkingText: Skin Collection", shows[1]);
+            Assert.Contains("Boat: 2 / 4", shows[1]);
             Assert.Contains("Page 1 / 5", shows[1]);
         }
 
