@@ -155,8 +155,6 @@ namespace BepInEx.Configuration
     {
         private readonly ConfigFile _file;
         private T _value;
-        public T DefaultValue { get; }
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
         {
@@ -164,7 +162,7 @@ namespace BepInEx.Configuration
             Section = section;
             Key = key;
             Description = description;
-            DefaultValue = _value = defaultValue;
+            _value = defaultValue;
         }
 
         public override object BoxedValue => _value;
@@ -177,7 +175,6 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(value, _value)) return;
                 _value = value;
                 _file.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -196,11 +193,9 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -66,7 +66,6 @@ public static class GameMenus
 
     public static GameObject ControlsCanvas { get; private set; }
     public static RebindSaveLoad SaveLoad { get; private set; }
-    public static PlayerTutorial Tutorial { get; private set; }
     public static bool ControlsOpen => ControlsCanvas != null && ControlsCanvas.activeSelf;
 
     /// <summary>Builds the menus for the game's actions (GameInfo.Input must be set up); bindings are kept in dataFolder/bindings.json.</summary>
@@ -81,7 +80,7 @@ public static class GameMenus
         SaveLoad.actions = asset;
         SaveLoad.filePath = Path.Combine(dataFolder, "bindings.json");
 
-        Tutorial = CreateTutorial(root.transform);
+        CreateTutorial(root.transform);
         ControlsCanvas = CreateControls(asset);
     }
 
@@ -98,7 +97,7 @@ public static class GameMenus
         }
     }
 
-    private static PlayerTutorial CreateTutorial(Transform root)
+    private static void CreateTutorial(Transform root)
     {
         // The prefab is active itself but sits in an inactive folder, so it never runs and clones of it start active.
         GameObject prefabs = new GameObject("Prefabs");
@@ -117,7 +116,6 @@ public static class GameMenus
         GameObject holder = Ui("TutorialHolder", canvas.transform, typeof(VerticalLayoutGroup));
         PlayerTutorial tutorial = canvas.AddComponent<PlayerTutorial>();
         tutorial.Init(box, (RectTransform)holder.transform);
-        return tutorial;
     }
 
     private static GameObject CreateControls(InputActionAsset asset)
@@ -276,19 +274,11 @@ public static class GameMenus
         return true;
     }
 
-    /// <summary>The game's action, else one the Controls rows point at, else one in any enabled action asset.</summary>
+    /// <summary>The game's action, else one in any enabled action asset (the plugin's own).</summary>
     private static InputAction FindAction(string name)
     {
         InputAction action = GameInfo.Input != null && GameInfo.Input.actions != null ? GameInfo.Input.actions.FindAction(name) : null;
         if (action != null) return action;
-        if (ControlsCanvas != null)
-        {
-            foreach (RebindActionUI ui in ControlsCanvas.GetComponentsInChildren<RebindActionUI>(true))
-            {
-                InputAction target = ui.actionReference != null ? ui.actionReference.action : null;
-                if (target != null && string.Equals(target.name, name, StringComparison.OrdinalIgnoreCase)) return target;
-            }
-        }
         foreach (InputActionAsset asset in Resources.FindObjectsOfTypeAll<InputActionAsset>())
         {
             if (!asset.actionMaps.Any(m => m.enabled)) continue;
@@ -296,15 +286,5 @@ public static class GameMenus
             if (action != null) return action;
         }
         return null;
-    }
-
-    public static void ShowTutorial(string key)
-    {
-        PlayerTutorial.Instance.Show(key);
-    }
-
-    public static void FinishTutorial(string key)
-    {
-        PlayerTutorial.Instance.Finish(key);
     }
 }

@@ -91,7 +91,7 @@ public static class World
         GameMenus.Create(dataFolder);
         foreach (var tutorial in spec.Tutorials)
         {
-            GameMenus.ShowTutorial(tutorial.Key);
+            PlayerTutorial.Instance.Show(tutorial.Key);
             PlayerTutorial.Instance.StartCoroutine(FinishTutorial(tutorial.Key, tutorial.Seconds));
         }
     }
@@ -200,7 +200,7 @@ public static class World
     private static System.Collections.IEnumerator FinishTutorial(string key, float seconds)
     {
         yield return new WaitForSeconds(seconds);
-        GameMenus.FinishTutorial(key);
+        PlayerTutorial.Instance.Finish(key);
     }
 
     private static string Rest(string[] words, int from)

@@ -28,8 +28,6 @@ namespace UnityEngine
             set => _name = value;
         }
 
-        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
@@ -49,8 +47,6 @@ namespace UnityEngine
             if (!(obj is null) && !obj.destroyed) obj.DestroyNow();
         }
 
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) { }
 
         internal virtual void DestroyNow()
@@ -149,8 +145,6 @@ namespace UnityEngine
         [NonSerialized] private Transform _transform;
         [NonSerialized] private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -163,7 +157,6 @@ namespace UnityEngine
 
         public Transform transform => _transform;
         public GameObject gameObject => this;
-        public int layer;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
 
@@ -238,7 +231,6 @@ namespace UnityEngine
         {
             var copy = new GameObject(name, _transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
             copy._activeSelf = _activeSelf;
-            copy.layer = layer;
             map[this] = copy;
             map[_transform] = copy._transform;
             foreach (Component c in components.Skip(1))
@@ -304,13 +296,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value);
-        }
-
-        public Transform root => _parent == null ? this : _parent.root;
+        public Transform parent => _parent;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -321,8 +307,6 @@ namespace UnityEngine
             get => _parent == null ? localPosition : _parent.position + localPosition;
             set => localPosition = _parent == null ? value : value - _parent.position;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -362,7 +346,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public bool IsChildOf(Transform p)
         {
@@ -460,7 +443,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => PlayerLoop.StopCoroutines(this, routine);
-        public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this, null);
     }
 
     public class ScriptableObject : Object
@@ -497,7 +479,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale = 1f;
     }
 
     /// <summary>
@@ -516,7 +497,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
-            Time.deltaTime = seconds * Time.timeScale;
+            Time.deltaTime = seconds;
             Time.unscaledTime += seconds;
             Time.time += Time.deltaTime;
             InputSystem.InputSystem.Update();
@@ -598,8 +579,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
             return id;
         }
 
-        public static Shader Find(string name) => Live.OfType<Shader>().FirstOrDefault(s => s.name == name);
     }
 
     public class Material : Object
@@ -32,7 +31,6 @@ namespace UnityEngine
         private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         public Shader shader;
-        public Color color = Color.white;
 
         public Material(Shader shader)
         {
@@ -43,7 +41,6 @@ namespace UnityEngine
         public Material(Material source)
         {
             shader = source.shader;
-            color = source.color;
             name = source.name;
             _floats = new Dictionary<int, float>(source._floats);
             _textures = new Dictionary<int, Texture>(source._textures);
@@ -57,18 +54,12 @@ namespace UnityEngine
             if (HasProperty(id)) _floats[id] = value;
         }
 
-        public void SetFloat(string property, float value) => SetFloat(Shader.PropertyToID(property), value);
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float value) ? value : 0f;
-        public float GetFloat(string property) => GetFloat(Shader.PropertyToID(property));
 
         public void SetTexture(int id, Texture value)
         {
             if (HasProperty(id)) _textures[id] = value;
         }
 
-        public void SetTexture(string property, Texture value) => SetTexture(Shader.PropertyToID(property), value);
-        public Texture GetTexture(int id) => _textures.TryGetValue(id, out Texture value) ? value : null;
-        public Texture GetTexture(string property) => GetTexture(Shader.PropertyToID(property));
 
         /// <summary>What a surface with this material shows: its textures' names.</summary>
         internal string Describe() => string.Join(", ", _textures.Values.Where(t => t != null).Select(t => t.name));
@@ -147,15 +138,8 @@ namespace UnityEngine
         }
 
         public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, depth)) { }
-        public bool IsCreated() => created;
-        private bool created;
-        public bool Create() => created = true;
-
-        public void Release()
-        {
-            created = false;
-            Drawn.Clear();
-        }
+        public bool Create() => true;
+        public void Release() => Drawn.Clear();
     }
 
     public class Camera : Behaviour

@@ -10,8 +10,6 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
     public class Canvas : Behaviour
@@ -23,33 +21,16 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     [Serializable]
     public class UnityEvent
     {
         private List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {
             foreach (UnityAction call in _listeners.ToArray()) call();
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0>
-    {
-        private List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> call in _listeners.ToArray()) call(arg0);
         }
     }
 }
@@ -102,9 +83,6 @@ namespace UnityEngine.UI
     {
         public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
         public Graphic targetGraphic;
-        public bool interactable = true;
-
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
     public class Button : Selectable

@@ -34,7 +34,7 @@ namespace SkinCollection.Tests
         [Fact]
         public void TipCountRestartsAfterAVanillaBoxOrAPause()
         {
-            string[] boxed = Game.Shows(new Game(File.ReadAllText(new Game().WorldFile) + "\ntutorial Fishing 3\n")
+            string[] boxed = Game.Shows(new Game(Game.SampleWorld + "\ntutorial Fishing 3\n")
                 .Run("wait 7.5", "show", "wait 1", "show"));
             string[] paused = Game.Shows(new Game().Run("wait 3", "press <Keyboard>/escape", "press <Keyboard>/escape", "wait 4.5", "show", "wait 1", "show"));
 

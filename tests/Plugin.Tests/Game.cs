@@ -18,8 +18,10 @@ namespace SkinCollection.Tests
         {
             Directory.CreateDirectory(Path.Combine(Folder, "plugins"));
             File.Copy(Path.Combine(Bin, "SkinCollection.Plugin.dll"), Path.Combine(Folder, "plugins", "SkinCollection.Plugin.dll"));
-            File.WriteAllText(WorldFile, world ?? File.ReadAllText(Path.Combine(Bin, "sample-world.txt")));
+            File.WriteAllText(WorldFile, world ?? SampleWorld);
         }
+
+        public static string SampleWorld => File.ReadAllText(Path.Combine(Bin, "sample-world.txt"));
 
         public string WorldFile => Path.Combine(Folder, "world.txt");
         public string Data => Path.Combine(Folder, "data");

@@ -7,16 +7,11 @@ namespace UnityEngine.InputSystem
 {
     public enum InputActionType
     {
-        Value,
-        Button,
-        PassThrough
+        Button
     }
 
     public enum InputActionChange
     {
-        ActionEnabled,
-        ActionDisabled,
-        ActionPerformed,
         BoundControlsChanged
     }
 
@@ -25,22 +20,17 @@ namespace UnityEngine.InputSystem
         public struct CallbackContext
         {
             public InputAction action { get; internal set; }
-            /// <summary>Path of the control that caused the callback.</summary>
-            public string controlPath { get; internal set; }
         }
 
         internal readonly List<InputBinding> _bindings = new List<InputBinding>();
         private bool _enabled;
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value)
+        public InputAction(string name)
         {
             this.name = name;
-            this.type = type;
         }
 
         public string name { get; }
-        public InputActionType type { get; }
-        public Guid id { get; } = Guid.NewGuid();
         public InputActionMap actionMap { get; internal set; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(_bindings.ToArray());
         public bool enabled => _enabled;
@@ -51,30 +41,13 @@ namespace UnityEngine.InputSystem
         {
             if (_enabled) return;
             _enabled = true;
-            InputSystem.Register(this, true);
-            InputSystem.RaiseChange(this, InputActionChange.ActionEnabled);
+            InputSystem.Enabled.Add(this);
         }
 
-        public void Disable()
-        {
-            if (!_enabled) return;
-            _enabled = false;
-            InputSystem.Register(this, false);
-            InputSystem.RaiseChange(this, InputActionChange.ActionDisabled);
-        }
-
-        /// <summary>Adds a binding with a new id; returns it, so its id can be kept.</summary>
-        public InputBinding AddBinding(string path, string interactions = null, string groups = null)
-        {
-            return AddBinding(new InputBinding { path = path, interactions = interactions, groups = groups });
-        }
-
-        internal InputBinding AddBinding(InputBinding binding)
+        internal void AddBinding(InputBinding binding)
         {
             if (binding.id == Guid.Empty) binding.id = Guid.NewGuid();
-            binding.action = name;
             _bindings.Add(binding);
-            return binding;
         }
 
         public int FindBindingById(string id)
@@ -92,12 +65,11 @@ namespace UnityEngine.InputSystem
             _bindings[index] = binding;
         }
 
-        internal void Perform(string controlPath)
+        internal void Perform()
         {
-            InputSystem.RaiseChange(this, InputActionChange.ActionPerformed);
             try
             {
-                performed?.Invoke(new CallbackContext { action = this, controlPath = controlPath });
+                performed?.Invoke(new CallbackContext { action = this });
             }
             catch (Exception e)
             {

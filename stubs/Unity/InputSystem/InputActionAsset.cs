@@ -16,35 +16,19 @@ namespace UnityEngine.InputSystem
 
         public void AddActionMap(InputActionMap map)
         {
-            if (map == null) throw new ArgumentNullException(nameof(map));
-            if (map.asset != null) throw new InvalidOperationException($"Map '{map.name}' already belongs to an asset");
-            if (FindActionMap(map.name) != null) throw new InvalidOperationException($"Asset already has a map '{map.name}'");
             map.asset = this;
             _maps.Add(map);
         }
 
-        public InputActionMap FindActionMap(string name)
-        {
-            return _maps.Find(m => string.Equals(m.name, name, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>Finds "Action" in any map, or "Map/Action"; case-insensitive; null if absent.</summary>
+        /// <summary>Finds the action in any map, case-insensitive; null if absent.</summary>
         public InputAction FindAction(string name)
         {
-            if (name == null) return null;
-            int slash = name.IndexOf('/');
-            if (slash >= 0) return FindActionMap(name.Substring(0, slash))?.FindAction(name);
             return _maps.Select(m => m.FindAction(name)).FirstOrDefault(a => a != null);
         }
 
         public void Enable()
         {
             foreach (InputActionMap map in _maps.ToArray()) map.Enable();
-        }
-
-        public void Disable()
-        {
-            foreach (InputActionMap map in _maps.ToArray()) map.Disable();
         }
 
         public IEnumerator<InputAction> GetEnumerator()
@@ -62,14 +46,9 @@ namespace UnityEngine.InputSystem
         public static InputActionReference Create(InputAction action)
         {
             InputActionReference reference = CreateInstance<InputActionReference>();
-            reference.Set(action);
+            reference.action = action;
+            reference.name = action.ToString();
             return reference;
-        }
-
-        public void Set(InputAction action)
-        {
-            this.action = action;
-            name = action?.ToString();
         }
     }
 }

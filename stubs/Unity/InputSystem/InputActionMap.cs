@@ -10,7 +10,7 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputAction> _actions = new List<InputAction>();
 
-        public InputActionMap(string name = null)
+        public InputActionMap(string name)
         {
             this.name = name;
         }
@@ -22,11 +22,9 @@ namespace UnityEngine.InputSystem
         /// <summary>True while any of its actions is enabled.</summary>
         public bool enabled => _actions.Any(a => a.enabled);
 
-        public InputAction AddAction(string name, InputActionType type = InputActionType.Value)
+        public InputAction AddAction(string name, InputActionType type)
         {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("An action needs a name", nameof(name));
-            if (FindAction(name) != null) throw new InvalidOperationException($"Map '{this.name}' already has an action '{name}'");
-            InputAction action = new InputAction(name, type) { actionMap = this };
+            InputAction action = new InputAction(name) { actionMap = this };
             _actions.Add(action);
             return action;
         }
@@ -39,27 +37,15 @@ namespace UnityEngine.InputSystem
             action.AddBinding(binding);
         }
 
-        /// <summary>Finds by name (case-insensitive), also "Map/Action" when the map part is this map.</summary>
+        /// <summary>Finds by name, case-insensitive.</summary>
         public InputAction FindAction(string name)
         {
-            if (name == null) return null;
-            int slash = name.IndexOf('/');
-            if (slash >= 0)
-            {
-                if (!string.Equals(name.Substring(0, slash), this.name, StringComparison.OrdinalIgnoreCase)) return null;
-                name = name.Substring(slash + 1);
-            }
             return _actions.Find(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Enable()
         {
             foreach (InputAction action in _actions.ToArray()) action.Enable();
-        }
-
-        public void Disable()
-        {
-            foreach (InputAction action in _actions.ToArray()) action.Disable();
         }
 
         public override string ToString() => name;

@@ -34,11 +34,6 @@ namespace UnityEngine.InputSystem
             InputSystem.RaiseChange(action, InputActionChange.BoundControlsChanged);
         }
 
-        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
-        {
-            action.ApplyBindingOverride(bindingIndex, new InputBinding { overridePath = path });
-        }
-
         /// <summary>{"bindings":[{"action","id","interactions","path","processors"}, ...]} for every binding with an override.</summary>
         public static string SaveBindingOverridesAsJson(this InputActionAsset asset)
         {

@@ -6,13 +6,11 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public Guid id { get; set; }
-        public string name { get; set; }
         public string path { get; set; }
         public string groups { get; set; }
         /// <summary>Name of the action the binding belongs to.</summary>
         public string action { get; set; }
         public string interactions { get; set; }
-        public string processors { get; set; }
         public string overridePath { get; set; }
         public string overrideInteractions { get; set; }
         public string overrideProcessors { get; set; }
@@ -21,7 +19,6 @@ namespace UnityEngine.InputSystem
 
         public string effectivePath => overridePath ?? path;
         public string effectiveInteractions => overrideInteractions ?? interactions;
-        public string effectiveProcessors => overrideProcessors ?? processors;
 
         internal bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
 
@@ -37,7 +34,6 @@ namespace UnityEngine.InputSystem
         public bool Matches(InputBinding binding)
         {
             if (id != Guid.Empty && id != binding.id) return false;
-            if (name != null && !Same(name, binding.name)) return false;
             if (path != null && !Same(path, binding.path) && !Same(path, binding.effectivePath)) return false;
             if (action != null && !Same(action, binding.action)) return false;
             if (groups != null)

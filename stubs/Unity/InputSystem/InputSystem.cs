@@ -24,7 +24,7 @@ namespace UnityEngine.InputSystem
             public float Start;
         }
 
-        private static readonly List<InputAction> Enabled = new List<InputAction>();
+        internal static readonly List<InputAction> Enabled = new List<InputAction>();
         private static readonly HashSet<string> Pressed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly List<Pending> Waiting = new List<Pending>();
         private static readonly Regex Duration = new Regex(@"duration\s*=\s*([0-9]*\.?[0-9]+)", RegexOptions.IgnoreCase);
@@ -34,13 +34,6 @@ namespace UnityEngine.InputSystem
 
         internal static void RaiseChange(object sender, InputActionChange change) => onActionChange?.Invoke(sender, change);
 
-        internal static void Register(InputAction action, bool enabled)
-        {
-            Enabled.Remove(action);
-            if (enabled) Enabled.Add(action);
-        }
-
-
         public static void Press(string controlPath)
         {
             if (string.IsNullOrEmpty(controlPath) || !Pressed.Add(controlPath)) return;
@@ -48,13 +41,13 @@ namespace UnityEngine.InputSystem
             foreach (InputAction action in Enabled.ToArray())
             {
                 InputBinding? binding = Find(action, controlPath);
-                if (binding == null || !action.enabled) continue;
+                if (binding == null) continue;
 
                 string interactions = binding.Value.effectiveInteractions ?? "";
                 bool hold = interactions.IndexOf("hold", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (!hold && interactions.IndexOf("tap", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    action.Perform(controlPath);
+                    action.Perform();
                     continue;
                 }
                 Match duration = Duration.Match(interactions);
@@ -105,10 +98,10 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        /// <summary>Only while the action is still enabled and the same binding is still on the control.</summary>
+        /// <summary>Only while the same binding is still on the control.</summary>
         private static void Perform(Pending pending)
         {
-            if (pending.Action.enabled && Find(pending.Action, pending.Path)?.id == pending.BindingId) pending.Action.Perform(pending.Path);
+            if (Find(pending.Action, pending.Path)?.id == pending.BindingId) pending.Action.Perform();
         }
     }
 }
