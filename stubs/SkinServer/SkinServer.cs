@@ -1,6 +1,7 @@
 // Stand-in for the skin server http://skins.example/, which can't be reached here.
 // The desktop app (SkinDatabase) fetches from it dbversion, skindb.zip, each skin's remote
-// URL and screenshots' remote URLs. This serves the files of a given folder on 127.0.0.1 as they are.
+// URL and screenshots' remote URLs. This serves the files of a given folder on 127.0.0.1 (or under a
+// given host name, such as skins.example mapped to 127.0.0.1 in the hosts file) as they are.
 using System;
 using System.IO;
 using System.Net;
@@ -8,17 +9,17 @@ using System.Threading;
 
 namespace SkinCollection.Stubs
 {
-    /// <summary>Static file server on 127.0.0.1 for a folder: 404 for missing files, 403 outside it.</summary>
+    /// <summary>Static file server for a folder: 404 for missing files, 403 outside it.</summary>
     public class SkinServer : IDisposable
     {
         private HttpListener listener;
         private string root;
 
-        /// <summary>Serves folder on the port; returns the base URL ("http://127.0.0.1:PORT/").</summary>
-        public string Start(string folder, int port)
+        /// <summary>Serves folder on the port under the host name; returns the base URL ("http://HOST:PORT/").</summary>
+        public string Start(string folder, int port, string host = "127.0.0.1")
         {
             root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string url = "http://127.0.0.1:" + port + "/";
+            string url = "http://" + host + ":" + port + "/";
             listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
@@ -77,11 +78,12 @@ namespace SkinCollection.Stubs
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: SkinServer.exe FOLDER [PORT]");
+                Console.Error.WriteLine("usage: SkinServer.exe FOLDER [PORT [HOST]]");
                 Environment.Exit(2);
             }
             int port = args.Length > 1 ? int.Parse(args[1]) : 80;
-            Console.WriteLine("Serving " + args[0] + " at " + new SkinServer().Start(args[0], port));
+            string host = args.Length > 2 ? args[2] : "127.0.0.1";
+            Console.WriteLine("Serving " + args[0] + " at " + new SkinServer().Start(args[0], port, host));
             Thread.Sleep(Timeout.Infinite);
         }
     }
