@@ -53,6 +53,7 @@ namespace SkinCollection
             }
             catch
             {
+                isReady = true;
             }
         }
 
@@ -231,11 +232,11 @@ namespace SkinCollection
             try
             {
                 string dbArchivePath = updatesPath + "skindb.zip";
-                byte[] timestamp = webClient.DownloadData(url + "dbversion");
-                string timestampString = Encoding.UTF8.GetString(timestamp);
                 long remoteDbTimestamp = -1;
                 try
                 {
+                    byte[] timestamp = webClient.DownloadData(url + "dbversion");
+                    string timestampString = Encoding.UTF8.GetString(timestamp);
                     remoteDbTimestamp = long.Parse(timestampString);
                 }
                 catch

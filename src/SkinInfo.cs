@@ -81,7 +81,7 @@ namespace SkinCollection
             sv.comment = comment;
             sv.checksum = checksum.ToUpper();
             DateTime dt;
-            if (timestamp == null || !DateTime.TryParseExact(timestamp, "MM-dd-yyyy HH:mm", formater, System.Globalization.DateTimeStyles.AssumeUniversal, out dt))
+            if (timestamp == null || !DateTime.TryParseExact(timestamp, "MM-dd-yyyy HH:mm", formater, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out dt))
                 dt = DateTime.UtcNow;
             sv.timestamp = dt;
             versionHistory.Add(sv);
@@ -152,6 +152,10 @@ namespace SkinCollection
             catch
             {
                 hashRes = null;
+            }
+            finally
+            {
+                md5.Dispose();
             }
             return hashRes;
         }

@@ -77,11 +77,17 @@ namespace SkinCollection.Tests
         public void Load()
         {
             Directory.SetCurrentDirectory(Path.Combine(Root, "bin", "app"));
+            // Its own load of http://skins.example/ fails at once (the name does not resolve here)
+            // and would list the local database: that is kept aside until it ends.
+            string localDb = Path.Combine(Root, "updates", "skindb", "skindb.xml");
+            if (File.Exists(localDb))
+                File.Move(localDb, localDb + ".kept");
             Db = new SkinDatabase();
-            // Its own load of http://skins.example/ fails at once: the name does not resolve here.
             for (int i = 0; i < 500 && !Db.IsReady(); i++)
                 Thread.Sleep(10);
             Assert.True(Db.IsReady(), "the load of skins.example did not end within 5 s");
+            if (File.Exists(localDb + ".kept"))
+                File.Move(localDb + ".kept", localDb);
             Db.LoadSkinDatabase(Url);
         }
 

@@ -22,6 +22,21 @@ namespace SkinCollection.Tests
         }
 
         [Fact]
+        public void LocalDatabaseIsUsedWhenTheServerCannotBeReached()
+        {
+            using (Game game = new Game())
+            {
+                File.WriteAllText(Path.Combine(game.Root, "updates", "skindb", "skindb.xml"),
+                    "<Skins dbversion=\"4\"><Skin remote=\"r\" local=\"l\" model=\"Local\" /></Skins>");
+                game.Url += "offline/";
+                game.Load();
+
+                game.Db.GetList(game.List, null);
+                Assert.Equal("Local", Assert.Single(game.List).model);
+            }
+        }
+
+        [Fact]
         public void DownloadedSkinThatIsNotTheCurrentVersionIsNotInstalled()
         {
             using (Game game = new Game())
