@@ -210,15 +210,15 @@ namespace SkinCollection
                 // Read before the fields are overwritten, so this reflects the template's binding.
                 // If it cannot be resolved, the keyboard id is used.
                 bool isController = ui.ResolveActionAndBinding(out action, out int bindingIndex)
-                    && InputBinding.MaskByGroup("Controller").Matches(action.bindings[bindingIndex]);
+                    && InputBinding.MaskByGroup(ModInput.ControllerGroup).Matches(action.bindings[bindingIndex]);
 
                 ActionField.SetValue(ui, InputActionReference.Create(spec.Action));
                 BindingIdField.SetValue(ui, (isController ? spec.ControllerId : spec.KeyboardId).ToString());
                 ui.UpdateBindingDisplay();
 
-                foreach (TextMeshProUGUI count in new[] { ui.bindingText, ui.rebindPrompt, ui.rebindInfo })
+                foreach (TextMeshProUGUI text in new[] { ui.bindingText, ui.rebindPrompt, ui.rebindInfo })
                 {
-                    if (count != null) excluded.Add(count);
+                    if (text != null) excluded.Add(text);
                 }
                 if (ui.rebindOverlay != null) overlays.Add(ui.rebindOverlay.transform);
 

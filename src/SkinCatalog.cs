@@ -49,11 +49,11 @@ namespace SkinCollection
         private static readonly (int Island, byte[] Items)[] SlotMachines =
         {
             (1, new byte[] { 57, 63 }),                         // The Lesser Isle
-            (2, new byte[] { 63, 66, 61, 68, 255 }),            // Trinket Ridge (includes the boat)
-            (3, new byte[] { 66, 69, 61, 68, 255 }),            // Backwater Bayou (includes the boat)
-            (4, new byte[] { 61, 69, 70, 255 }),                // Windy Islet (includes the boat)
-            (5, new byte[] { 61, 54, 70, 255 }),                // Uncharted Lagoon (includes the boat)
-            (0, new byte[] { 86 }),                             // The Bow, Scattered Bow loot chest (not a slot machine)
+            (2, new byte[] { 63, 66, 61, 68, BoatItemId }),     // Trinket Ridge (includes the boat)
+            (3, new byte[] { 66, 69, 61, 68, BoatItemId }),     // Backwater Bayou (includes the boat)
+            (4, new byte[] { 61, 69, 70, BoatItemId }),         // Windy Islet (includes the boat)
+            (5, new byte[] { 61, 54, 70, BoatItemId }),         // Uncharted Lagoon (includes the boat)
+            (BowIsland, new byte[] { 86 }),                     // The Bow, Scattered Bow loot chest (not a slot machine)
         };
         /// <summary>
         /// Groups are ordered by their position here. Ids not listed go last, keeping among
@@ -100,10 +100,9 @@ namespace SkinCollection
             if (boat != null && boat.SkinPreset != null)
                 groups.Add(MakeGroup(GetBoatName(), BoatItemId, true, boat.SkinPreset, save?.UnlockedBoatSkins));
 
-            var order = DisplayOrder;
             return groups.OrderBy(g =>
                 {
-                    int i = System.Array.IndexOf(order, g.ItemId);
+                    int i = Array.IndexOf(DisplayOrder, g.ItemId);
                     return i >= 0 ? i : int.MaxValue;
                 })
                 .ToList();
@@ -187,7 +186,7 @@ namespace SkinCollection
             if (spawnManager != null)
             {
                 var prefab = BoatPrefabField?.GetValue(spawnManager) as Boat;
-                if (prefab != null && prefab != null) return prefab;
+                if (prefab != null) return prefab;
             }
             // This returns null when no Boat is loaded at all, and Build then leaves out the boat
             // group.

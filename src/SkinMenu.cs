@@ -85,7 +85,7 @@ namespace SkinCollection
 
         public ModInput Input;
         // When true, skins which can no longer be unlocked are included.
-        public BepInEx.Configuration.ConfigEntry<bool> ShowUnobtainable;
+        public ConfigEntry<bool> ShowUnobtainable;
         // When true, skins which haven't been obtained are shown as a flat silhouette instead of
         // as a dim version of their color.
         public bool MissingAsSilhouette = true;
@@ -316,7 +316,7 @@ namespace SkinCollection
                 return;
             // Controller players get the Pause action's binding, since this mod's open key would
             // be a keyboard one.
-            bool controller = GameInfo.Input != null && GameInfo.Input.currentControlScheme == "Controller";
+            bool controller = GameInfo.Input != null && GameInfo.Input.currentControlScheme == ModInput.ControllerGroup;
             string key = Input != null && !controller ? ModInput.Display(Input.Open) : "";
             if (string.IsNullOrEmpty(key))
             {
@@ -589,10 +589,10 @@ namespace SkinCollection
             var parts = new List<string>();
             // Island 0 is listed by its own label after the numbered ones. Islands {2, 5, 0} give
             // the numbered part for 2 and 5, then the BowIsland label, joined by ListSeparator.
-            List<int> numbered = group.Islands.Where(i => i != 0).ToList();
+            List<int> numbered = group.Islands.Where(i => i != SkinCatalog.BowIsland).ToList();
             if (numbered.Count > 0)
                 parts.Add(Strings.Get(numbered.Count == 1 ? "Island" : "Islands", string.Join(separator, numbered)));
-            if (group.Islands.Contains(0))
+            if (group.Islands.Contains(SkinCatalog.BowIsland))
                 parts.Add(Strings.Get("BowIsland"));
             return string.Join(separator, parts);
         }
@@ -669,7 +669,7 @@ namespace SkinCollection
                 Transform srcCanvasT = canvas.transform;
                 // Maps an original transform into the clone with the same relative path.
                 Transform InCanvas(Component original)
-                    => MapPath(original != null ? (Transform)original.transform : null, srcCanvasT, _canvasRoot.transform);
+                    => MapPath(original != null ? original.transform : null, srcCanvasT, _canvasRoot.transform);
 
                 Transform srcCamT = journalCamera.transform;
                 // Cloned under the same parent so it keeps the original camera's world placement.
@@ -718,7 +718,7 @@ namespace SkinCollection
                     if (view == null)
                         return Fail("A JournalSlot is not inside ThinkingCanvas");
                     MeshFilter filter = Get<MeshFilter>(slot, "_filter");
-                    MeshFilter cloneFilter = MapPath(filter != null ? (Transform)filter.transform : null, srcCamT, _cameraRoot.transform)?.GetComponent<MeshFilter>();
+                    MeshFilter cloneFilter = MapPath(filter != null ? filter.transform : null, srcCamT, _cameraRoot.transform)?.GetComponent<MeshFilter>();
                     if (cloneFilter == null)
                         return Fail("JournalSlot._filter is not under JournalCamera");
                     // Instantiate only remaps references inside the cloned hierarchy, and the
