@@ -1,8 +1,10 @@
 using BepInEx.Configuration;
+using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Samples.RebindUI;
 using UnityEngine.InputSystem.Utilities;
 
 namespace SkinCollection
@@ -214,16 +216,16 @@ namespace SkinCollection
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(UnityEngine.InputSystem.Samples.RebindUI.RebindSaveLoad), "Save")]
+    [HarmonyPatch(typeof(RebindSaveLoad), "Save")]
     internal static class RebindSaveLoadSavePatch
     {
-        private static void Prefix(UnityEngine.InputSystem.Samples.RebindUI.RebindSaveLoad __instance)
+        private static void Prefix(RebindSaveLoad __instance)
             => ModInput.Instance?.StripTapOverrides(__instance.actions);
 
         private static void Postfix() => ModInput.Instance?.MarkDirty();
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(UnityEngine.InputSystem.Samples.RebindUI.RebindSaveLoad), "Load")]
+    [HarmonyPatch(typeof(RebindSaveLoad), "Load")]
     internal static class RebindSaveLoadLoadPatch
     {
         private static void Postfix() => ModInput.Instance?.MarkDirty();

@@ -148,7 +148,7 @@ namespace SkinCollection
                 _box.transform.SetParent(holder, false);
                 // The box has already been moved out, so this removes only the empty staging
                 // object.
-                UnityEngine.Object.Destroy(staging);
+                Destroy(staging);
 
                 _subscribedInput = GameInfo.Input;
                 if (_subscribedInput != null)
