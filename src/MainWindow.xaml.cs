@@ -148,7 +148,7 @@ namespace SkinCollection
         private void closeSkinInfo_Click(object sender, RoutedEventArgs e)
         {
             listPanel.Visibility = System.Windows.Visibility.Visible;
-            skinInfoPanel.Visibility = System.Windows.Visibility.Hidden; ;
+            skinInfoPanel.Visibility = System.Windows.Visibility.Hidden;
         }
 
         private void install_Click(object sender, RoutedEventArgs e)
